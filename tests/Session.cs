@@ -47,5 +47,8 @@ namespace Tests
         }
 
         public void Frame(params KeyCode[] keys) => Host.Frame(keys: keys);
+
+        /// <summary>Changes a setting as a settings manager would, through the plugin's config file.</summary>
+        public void Set<T>(string section, string key, T value) => Plugin.Config.Bind(section, key, value, "").Value = value;
     }
 }
