@@ -54,10 +54,10 @@ namespace Example
             Stretch((RectTransform)root.transform);
             w.Hud = canvas.AddComponent<Hud>();
             w.Hud.m_rootObject = root;
-            w.Hud.m_healthBarRoot = Element("HealthBar", root.transform, new Vector2(0f, 0f), new Vector2(-800f, -450f), new Vector2(240f, 30f));
+            w.Hud.m_healthBarRoot = Element("HealthBar", root.transform, new Vector2(0f, 0f), new Vector2(160f, 40f), new Vector2(240f, 30f));
             w.Hud.m_staminaBar2Root = Element("StaminaBar2", root.transform, new Vector2(0.5f, 0f), new Vector2(0f, 60f), new Vector2(300f, 20f));
-            w.Hud.m_foodBarRoot = Element("FoodBar", root.transform, new Vector2(0f, 0f), new Vector2(-800f, -400f), new Vector2(120f, 40f));
-            w.Hud.m_gpRoot = Element("GuardianPower", root.transform, new Vector2(0f, 0f), new Vector2(-800f, -300f), new Vector2(64f, 64f));
+            w.Hud.m_foodBarRoot = Element("FoodBar", root.transform, new Vector2(0f, 0f), new Vector2(100f, 90f), new Vector2(120f, 40f));
+            w.Hud.m_gpRoot = Element("GuardianPower", root.transform, new Vector2(0f, 0f), new Vector2(60f, 160f), new Vector2(64f, 64f));
             Element("StatusEffects", root.transform, new Vector2(1f, 1f), new Vector2(-200f, -40f), new Vector2(300f, 48f));
             Element("Hotbar", root.transform, new Vector2(0f, 1f), new Vector2(300f, -50f), new Vector2(560f, 70f));
             Element("Minimap", root.transform, new Vector2(1f, 1f), new Vector2(-120f, -130f), new Vector2(200f, 200f));
