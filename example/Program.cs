@@ -17,8 +17,22 @@ namespace Example
             Host.Frame();
             Host.Frame(keys: new[] { KeyCode.J });
             Host.Frame();
-            foreach (string message in world.Messages.m_shown) System.Console.WriteLine("[message] " + message);
             foreach (GUI.Drawn d in GUI.Record.Where(d => d.Text != null)) System.Console.WriteLine("[drawn] " + d.Text);
+
+            // The inventory with a quality-3 sword and a worn axe, then a chest under the crosshair.
+            world.Local.GetInventory().AddItem(new ItemDrop.ItemData { m_quality = 3, m_shared = { m_maxQuality = 4 } }, 0, 0);
+            world.Local.GetInventory().AddItem(new ItemDrop.ItemData { m_durability = 20f, m_shared = { m_useDurability = true } }, 1, 0);
+            world.InventoryGui.m_visible = true;
+            Host.Frame();
+            world.InventoryGui.m_visible = false;
+            Transform slots = world.PlayerGrid.transform;
+            System.Console.WriteLine("[inventory] slot 1 quality: " + slots.GetChild(0).Find("quality").GetComponent<TMPro.TextMeshProUGUI>().text);
+            System.Console.WriteLine("[inventory] slot 2 durability colour: " + slots.GetChild(1).Find("durability").GetComponent<GuiBar>().m_bar.GetComponent<UnityEngine.UI.Image>().color);
+            world.Chest.m_inventory.AddItem(new ItemDrop.ItemData(), 0, 0);
+            world.Local.m_hovering = world.Chest.gameObject;
+            Host.Frame();
+            System.Console.WriteLine("[hover] " + world.Hud.m_hoverName.text.Replace("\n", " / "));
+            foreach (string message in world.Messages.m_shown) System.Console.WriteLine("[message] " + message);
         }
     }
 }

@@ -16,6 +16,11 @@ namespace Example
         public MessageHud Messages;
         public Chat Chat;
         public InventoryGui InventoryGui;
+        public InventoryGrid PlayerGrid;
+        public Container Chest;
+        public Fermenter Fermenter;
+        public CookingStation CookingStation;
+        public Plant Plant;
 
         /// <summary>A new scene: Alice (id 1, peer 1001) at the origin looking along +z, Bob (id 2, peer 2002) 8 m ahead.</summary>
         public static World Create()
@@ -65,6 +70,14 @@ namespace Example
             w.Hud.m_hoverName = new GameObject("HoverName", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
             w.Hud.m_hoverName.transform.SetParent(root.transform);
             new GameObject("EnemyHud", typeof(RectTransform), typeof(EnemyHud)).transform.SetParent(canvas.transform);
+            w.PlayerGrid = new GameObject("PlayerGrid", typeof(RectTransform), typeof(InventoryGrid)).GetComponent<InventoryGrid>();
+            w.PlayerGrid.transform.SetParent(canvas.transform);
+            w.InventoryGui.m_playerGrid = w.PlayerGrid;
+
+            w.Chest = new GameObject("piece_chest_wood", typeof(Container)).GetComponent<Container>();
+            w.Fermenter = new GameObject("fermenter", typeof(Fermenter)).GetComponent<Fermenter>();
+            w.CookingStation = new GameObject("piece_cookingstation", typeof(CookingStation)).GetComponent<CookingStation>();
+            w.Plant = new GameObject("sapling_carrot", typeof(ZNetView), typeof(Plant)).GetComponent<Plant>();
             return w;
         }
 

@@ -39,7 +39,7 @@ namespace Tests
                 {
                     if (f.IsLiteral) continue;
                     if (f.IsInitOnly) (f.GetValue(null) as IDictionary)?.Clear();
-                    if (f.IsInitOnly) (f.GetValue(null) as IList)?.Clear();
+                    if (f.IsInitOnly && !f.FieldType.IsArray) (f.GetValue(null) as IList)?.Clear();
                     if (f.IsInitOnly && f.GetValue(null) is System.Collections.Generic.HashSet<int> set) set.Clear();
                     if (!f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
                 }
