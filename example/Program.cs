@@ -32,6 +32,19 @@ namespace Example
             world.Local.m_hovering = world.Chest.gameObject;
             Host.Frame();
             System.Console.WriteLine("[hover] " + world.Hud.m_hoverName.text.Replace("\n", " / "));
+
+            // An alerted level-3 enemy 20 m ahead, being tamed.
+            var enemyObject = new GameObject("Greydwarf", typeof(BaseAI), typeof(Tameable));
+            enemyObject.GetComponent<BaseAI>().m_alerted = true;
+            enemyObject.GetComponent<Tameable>().m_tameness = 40f;
+            Character enemy = enemyObject.AddComponent<Character>();
+            enemy.m_name = "Greydwarf";
+            enemy.m_level = 3;
+            enemy.m_health = 60f;
+            enemy.transform.position = new Vector3(3f, 0f, 20f);
+            Host.Frame();
+            foreach (TMPro.TextMeshProUGUI text in EnemyHud.instance.GetComponentsInChildren<TMPro.TextMeshProUGUI>())
+                System.Console.WriteLine($"[enemy hud] {text.name}: {text.text} {text.color}");
             foreach (string message in world.Messages.m_shown) System.Console.WriteLine("[message] " + message);
         }
     }
