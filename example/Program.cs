@@ -9,10 +9,13 @@ namespace Example
 {
     public static class Program
     {
+        private static Event Mouse(EventType type, float x, float y, float scroll = 0f) =>
+            new Event { type = type, mousePosition = new Vector2(x, y), delta = new Vector2(0f, scroll) };
+
         public static void Main()
         {
             World world = World.Create();
-            Host.LoadPlugin(Path.Combine(Path.GetTempPath(), "betterbetterui-example-" + Guid.NewGuid().ToString("N")));
+            BetterBetterUI.Plugin plugin = Host.LoadPlugin(Path.Combine(Path.GetTempPath(), "betterbetterui-example-" + Guid.NewGuid().ToString("N")));
             world.TeammatePeer.Register<string>("IcyBetterBetterUI_Add", (sender, data) => System.Console.WriteLine($"[teammate] Add from peer {sender}"));
             Host.Frame();
             Host.Frame(keys: new[] { KeyCode.J });
@@ -45,7 +48,40 @@ namespace Example
             Host.Frame();
             foreach (TMPro.TextMeshProUGUI text in EnemyHud.instance.GetComponentsInChildren<TMPro.TextMeshProUGUI>())
                 System.Console.WriteLine($"[enemy hud] {text.name}: {text.text} {text.color}");
+
+            // Equipped armor with the inventory open, and skills that raise the character level.
+            world.Local.GetInventory().AddItem(new ItemDrop.ItemData { m_equipped = true, m_shared = { m_armor = 6f, m_movementModifier = -0.05f } }, 2, 0);
+            var swords = new Skills.Skill { m_type = Skills.SkillType.Swords, m_level = 18f, m_progress = 0.5f };
+            world.Local.GetSkills().GetSkillList().Add(swords);
+            world.InventoryGui.m_visible = true;
+            Host.Frame(0.6f);
+            world.InventoryGui.m_visible = false;
+            System.Console.WriteLine("[tooltip] " + world.InventoryGui.m_armorText.GetComponentInParent<UITooltip>().m_text.Replace("\n", " / "));
+            swords.m_level = 21f;
+            Host.Frame(0.3f);
+            GUI.Drawn xp = GUI.Record.Last(d => d.Texture != null && d.Rect.y >= Screen.height - 8f);
+            System.Console.WriteLine($"[xp bar] filled {xp.Rect.width / Screen.width:P0}");
             foreach (string message in world.Messages.m_shown) System.Console.WriteLine("[message] " + message);
+
+            // HUD edit mode: F7, drag the health bar 40 px right, scroll over it, F7 again.
+            Host.Frame(keys: new[] { KeyCode.F7 });
+            Host.Frame(0.02f, null, Mouse(EventType.MouseDown, 100f, 1040f), Mouse(EventType.MouseDrag, 140f, 1040f), Mouse(EventType.MouseUp, 140f, 1040f), Mouse(EventType.ScrollWheel, 140f, 1040f, -4f));
+            Host.Frame(keys: new[] { KeyCode.F7 });
+            System.Console.WriteLine($"[hud edit] health bar at {world.Hud.m_healthBarRoot.anchoredPosition}, scale {world.Hud.m_healthBarRoot.localScale.x}");
+            System.Console.WriteLine("[hud edit] saved: " + string.Join(", ", File.ReadAllLines(plugin.Config.ConfigFilePath).Where(l => l.StartsWith("HealthBar."))));
+
+            // The character select screen: no local player, the selected profile's stats under its name.
+            Player.m_localPlayer = null;
+            var startup = new GameObject("FejdStartup").AddComponent<FejdStartup>();
+            startup.m_characterSelectScreen = new GameObject("CharacterSelection", typeof(RectTransform));
+            startup.m_csName = new GameObject("CharacterName", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+            startup.m_csName.transform.SetParent(startup.m_characterSelectScreen.transform);
+            var profile = new PlayerProfile { m_playerName = "Alice" };
+            profile.m_playerStats[0].m_stats[PlayerStatType.EnemyKills] = 42f;
+            profile.m_playerStats[0].m_stats[PlayerStatType.Deaths] = 3f;
+            startup.m_profiles.Add(profile);
+            Host.Frame();
+            System.Console.WriteLine("[character select] " + startup.m_characterSelectScreen.transform.Find("BetterBetterUI_CharacterStats").GetComponent<TMPro.TextMeshProUGUI>().text);
         }
     }
 }

@@ -73,6 +73,11 @@ namespace Example
             w.PlayerGrid = new GameObject("PlayerGrid", typeof(RectTransform), typeof(InventoryGrid)).GetComponent<InventoryGrid>();
             w.PlayerGrid.transform.SetParent(canvas.transform);
             w.InventoryGui.m_playerGrid = w.PlayerGrid;
+            var armor = new GameObject("Armor", typeof(RectTransform), typeof(UITooltip));
+            armor.transform.SetParent(canvas.transform);
+            armor.GetComponent<UITooltip>().m_text = "Armor";
+            w.InventoryGui.m_armorText = new GameObject("ArmorValue", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+            w.InventoryGui.m_armorText.transform.SetParent(armor.transform);
 
             w.Chest = new GameObject("piece_chest_wood", typeof(Container)).GetComponent<Container>();
             w.Fermenter = new GameObject("fermenter", typeof(Fermenter)).GetComponent<Fermenter>();
