@@ -42,6 +42,10 @@ namespace Example
             Input.KeysDownThisFrame.Clear();
         }
 
+        /// <summary>A mouse event at a GUI position (y down), with a scroll delta for ScrollWheel.</summary>
+        public static Event Mouse(EventType type, float x, float y, float scroll = 0f) =>
+            new Event { type = type, button = 0, mousePosition = new Vector2(x, y), delta = new Vector2(0f, scroll) };
+
         private static void Send(string message)
         {
             foreach (GameObject go in Object.FindObjectsOfType<GameObject>())

@@ -9,9 +9,6 @@ namespace Example
 {
     public static class Program
     {
-        private static Event Mouse(EventType type, float x, float y, float scroll = 0f) =>
-            new Event { type = type, mousePosition = new Vector2(x, y), delta = new Vector2(0f, scroll) };
-
         public static void Main()
         {
             World world = World.Create();
@@ -65,21 +62,17 @@ namespace Example
 
             // HUD edit mode: F7, drag the health bar 40 px right, scroll over it, F7 again.
             Host.Frame(keys: new[] { KeyCode.F7 });
-            Host.Frame(0.02f, null, Mouse(EventType.MouseDown, 100f, 1040f), Mouse(EventType.MouseDrag, 140f, 1040f), Mouse(EventType.MouseUp, 140f, 1040f), Mouse(EventType.ScrollWheel, 140f, 1040f, -4f));
+            Host.Frame(0.02f, null, Host.Mouse(EventType.MouseDown, 100f, 1040f), Host.Mouse(EventType.MouseDrag, 140f, 1040f), Host.Mouse(EventType.MouseUp, 140f, 1040f), Host.Mouse(EventType.ScrollWheel, 140f, 1040f, -4f));
             Host.Frame(keys: new[] { KeyCode.F7 });
             System.Console.WriteLine($"[hud edit] health bar at {world.Hud.m_healthBarRoot.anchoredPosition}, scale {world.Hud.m_healthBarRoot.localScale.x}");
             System.Console.WriteLine("[hud edit] saved: " + string.Join(", ", File.ReadAllLines(plugin.Config.ConfigFilePath).Where(l => l.StartsWith("HealthBar."))));
 
             // The character select screen: no local player, the selected profile's stats under its name.
             Player.m_localPlayer = null;
-            var startup = new GameObject("FejdStartup").AddComponent<FejdStartup>();
-            startup.m_characterSelectScreen = new GameObject("CharacterSelection", typeof(RectTransform));
-            startup.m_csName = new GameObject("CharacterName", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
-            startup.m_csName.transform.SetParent(startup.m_characterSelectScreen.transform);
             var profile = new PlayerProfile { m_playerName = "Alice" };
             profile.m_playerStats[0].m_stats[PlayerStatType.EnemyKills] = 42f;
             profile.m_playerStats[0].m_stats[PlayerStatType.Deaths] = 3f;
-            startup.m_profiles.Add(profile);
+            FejdStartup startup = World.CharacterSelect(profile);
             Host.Frame();
             System.Console.WriteLine("[character select] " + startup.m_characterSelectScreen.transform.Find("BetterBetterUI_CharacterStats").GetComponent<TMPro.TextMeshProUGUI>().text);
         }

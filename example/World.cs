@@ -86,6 +86,17 @@ namespace Example
             return w;
         }
 
+        /// <summary>The start scene's character select screen, its name label and these profiles, the first selected.</summary>
+        public static FejdStartup CharacterSelect(params PlayerProfile[] profiles)
+        {
+            var startup = new GameObject("FejdStartup").AddComponent<FejdStartup>();
+            startup.m_characterSelectScreen = new GameObject("CharacterSelection", typeof(RectTransform));
+            startup.m_csName = new GameObject("CharacterName", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+            startup.m_csName.transform.SetParent(startup.m_characterSelectScreen.transform);
+            startup.m_profiles.AddRange(profiles);
+            return startup;
+        }
+
         public static Player AddPlayer(long id, string name, long ownerPeer, Vector3 position)
         {
             var go = new GameObject("Player", typeof(ZNetView));

@@ -8,11 +8,9 @@ namespace Tests
 {
     public class HudEditTests
     {
-        private static Event Mouse(EventType type, float x, float y, float scroll = 0f) =>
-            new Event { type = type, button = 0, mousePosition = new Vector2(x, y), delta = new Vector2(0f, scroll) };
         private static void Drag(float fromX, float fromY, float toX, float toY) => Example.Host.Frame(0.02f, null,
-            Mouse(EventType.MouseDown, fromX, fromY), Mouse(EventType.MouseDrag, toX, toY), Mouse(EventType.MouseUp, toX, toY));
-        private static void Scroll(float x, float y, float delta) => Example.Host.Frame(0.02f, null, Mouse(EventType.ScrollWheel, x, y, delta));
+            Example.Host.Mouse(EventType.MouseDown, fromX, fromY), Example.Host.Mouse(EventType.MouseDrag, toX, toY), Example.Host.Mouse(EventType.MouseUp, toX, toY));
+        private static void Scroll(float x, float y, float delta) => Example.Host.Frame(0.02f, null, Example.Host.Mouse(EventType.ScrollWheel, x, y, delta));
 
         [Fact]
         public void F7DragAndF7AgainMovesAnElementAndSavesIt()

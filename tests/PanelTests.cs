@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using UnityEngine;
 using Xunit;
 
@@ -12,8 +11,6 @@ namespace Tests
 
         private static string[] Labels() => GUI.Record.Where(d => d.Text != null).Select(d => d.Text).Distinct().ToArray();
         private static bool Filled(Color c) => GUI.Record.Any(d => d.Texture != null && Math.Abs(d.Color.r - c.r) < 1e-4f && Math.Abs(d.Color.g - c.g) < 1e-4f && Math.Abs(d.Color.b - c.b) < 1e-4f);
-        private static void Sync(ZRoutedRpc from, string rpc, long id, string name, float hp, bool dead, float z) =>
-            from.InvokeRoutedRPC(1001L, rpc, $"{id}|{Convert.ToBase64String(Encoding.UTF8.GetBytes(name))}|{hp}|100|50|100||{(dead ? 1 : 0)}|0|0|{z}");
 
         [Fact]
         public void DrawsSelfThenMembersWithHpTextBarsAndPowerIcon()
@@ -25,7 +22,7 @@ namespace Tests
             s.Frame(KeyCode.J);
             s.World.Teammate.m_health = 30f;
             var carol = new ZRoutedRpc(3003L);
-            Sync(carol, "IcyBetterBetterUI_Add", 3, "Carol", 20f, false, 5f);
+            carol.InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Add", Session.Packed(3, "Carol", 20f));
             s.Frame();
             Assert.Equal(new[] { "Alice", "100 / 100  100%", "Bob", "30 / 100  30%", "Carol", "20 / 100  20%" }, Labels());
             Assert.True(Filled(Green) && Filled(Orange) && Filled(Red));
@@ -33,7 +30,7 @@ namespace Tests
             Rect hp = GUI.Record.Last(d => d.Text == "100 / 100  100%").Rect;
             Assert.Equal((20f, 204f), (hp.x, hp.y));
 
-            Sync(carol, "IcyBetterBetterUI_Sync", 3, "Carol", 0f, true, 5f);
+            carol.InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Sync", Session.Packed(3, "Carol", 0f, dead: true));
             s.World.Teammate.transform.position = new Vector3(0f, 0f, 90f);
             s.Set("Party", "ShowHpBar", false);
             s.Set("Party", "ShowStaminaBar", false);
@@ -48,7 +45,7 @@ namespace Tests
         {
             var s = new Session();
             s.Frame();
-            Sync(new ZRoutedRpc(3003L), "IcyBetterBetterUI_Add", 3, "Carol", 80f, false, 5f);
+            new ZRoutedRpc(3003L).InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Add", Session.Packed(3, "Carol", 80f));
             Example.Host.Frame(31f);
             Assert.DoesNotContain("Carol", Labels());
             s.Set("Party", "ShowOfflineMembers", true);

@@ -11,8 +11,6 @@ namespace Tests
     public class PartyTests
     {
         private static string LastMessage(Session s) => s.World.Messages.m_shown.LastOrDefault();
-        private static string Packed(long id, string name, float hp) =>
-            $"{id}|{Convert.ToBase64String(Encoding.UTF8.GetBytes(name))}|{hp}|100|50|100||0|1|0|2";
 
         [Fact]
         public void JAddsTheTeammateInViewAndJAgainRemovesThem()
@@ -70,13 +68,13 @@ namespace Tests
             var s = new Session();
             s.Frame();
             var carol = new ZRoutedRpc(3003L);
-            carol.InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Sync", Packed(3, "Carol", 80));
+            carol.InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Sync", Session.Packed(3, "Carol", 80));
             s.Frame();
             Assert.DoesNotContain(GUI.Record, d => d.Text == "Carol");
 
-            carol.InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Add", Packed(3, "Carol", 80));
+            carol.InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Add", Session.Packed(3, "Carol", 80));
             Assert.Equal("Carol joined your party", LastMessage(s));
-            carol.InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Sync", Packed(3, "Carol", 40));
+            carol.InvokeRoutedRPC(1001L, "IcyBetterBetterUI_Sync", Session.Packed(3, "Carol", 40));
             s.Frame();
             Assert.Contains(GUI.Record, d => d.Text == "Carol");
             Assert.Contains(GUI.Record, d => d.Text == "40 / 100  40%");

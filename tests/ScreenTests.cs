@@ -12,19 +12,14 @@ namespace Tests
         {
             var s = new Session();
             Player.m_localPlayer = null;
-            var startup = new GameObject("FejdStartup").AddComponent<FejdStartup>();
-            startup.m_characterSelectScreen = new GameObject("CharacterSelection", typeof(RectTransform));
-            startup.m_csName = new GameObject("CharacterName", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
-            startup.m_csName.transform.SetParent(startup.m_characterSelectScreen.transform);
-            ((RectTransform)startup.m_csName.transform).anchoredPosition = new Vector2(0f, 100f);
             var profile = new PlayerProfile { m_playerName = "Alice" };
             profile.m_playerStats[0].m_stats[PlayerStatType.EnemyKills] = 12.4f;
             profile.m_playerStats[0].m_stats[PlayerStatType.Deaths] = 3f;
             profile.m_playerStats[0].m_stats[PlayerStatType.CraftsOrUpgrades] = 40f;
             profile.m_playerStats[0].m_stats[PlayerStatType.Builds] = 120f;
-            startup.m_profiles.Add(new PlayerProfile());
-            startup.m_profiles.Add(profile);
+            FejdStartup startup = Example.World.CharacterSelect(new PlayerProfile(), profile);
             startup.m_profileIndex = 1;
+            ((RectTransform)startup.m_csName.transform).anchoredPosition = new Vector2(0f, 100f);
             s.Frame();
             Transform stats = startup.m_characterSelectScreen.transform.Find("BetterBetterUI_CharacterStats");
             Assert.Equal("Kills: 12   Deaths: 3   Crafts: 40   Builds: 120", stats.GetComponent<TextMeshProUGUI>().text);
