@@ -116,7 +116,7 @@ namespace Example
         }
 
         /// <summary>A HUD element: a rect anchored at the given point of the screen, with a sized Image child.</summary>
-        private static RectTransform Element(string name, Transform parent, Vector2 anchor, Vector2 position, Vector2 size)
+        public static RectTransform Element(string name, Transform parent, Vector2 anchor, Vector2 position, Vector2 size)
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent);

@@ -108,6 +108,8 @@ namespace BetterBetterUI
             /// again.
             /// </summary>
             public Vector2 LastApplied = Vector2.zero;
+            /// <summary>Scale last applied; while it isn't 1 the default scale still has to be put back.</summary>
+            public float LastScale = 1f;
             /// <summary>
             /// HasDefault and DefaultScale hold the localScale captured when the element is
             /// resolved. The configured scale multiplies this captured value, not the current one,
@@ -1782,8 +1784,10 @@ namespace BetterBetterUI
                             bar.HasRect = false;
                             continue;
                         }
-                        // element came up late (HUD still loading): adopt the current layout as its default
+                        // element came up late (HUD still loading) or was rebuilt: adopt the current layout as its
+                        // default, with no offset applied to it yet
                         bar.HasDefault = false;
+                        bar.LastApplied = Vector2.zero;
                         // The graphics list and canvas scale are rebuilt only when the element is
                         // resolved again.
                         CacheGraphics(bar);
@@ -1807,11 +1811,12 @@ namespace BetterBetterUI
                     // (10,0) gives a base of (110,50) − (10,0) = (100,50) and is set to (110,50)
                     // each frame. Turning the element off applies (0,0) once, restoring (100,50),
                     // and from then on the skip takes over.
-                    if (off != Vector2.zero || !Mathf.Approximately(scale, 1f) || bar.LastApplied != Vector2.zero)
+                    if (off != Vector2.zero || !Mathf.Approximately(scale, 1f) || bar.LastApplied != Vector2.zero || !Mathf.Approximately(bar.LastScale, 1f))
                     {
                         Vector2 back = rt.anchoredPosition - bar.LastApplied;
                         rt.anchoredPosition = back + off;
                         bar.LastApplied = off;
+                        bar.LastScale = scale;
                         // Scale multiplies the captured default, so 1.2 on a default of (1,1,1)
                         // gives 1.2 each frame.
                         rt.localScale = bar.DefaultScale * scale;

@@ -81,5 +81,25 @@ namespace Tests
             Assert.Contains("XPBar.OffsetY = 10", saved);
             Assert.Contains("XPBar.Scale = 1.5", saved);
         }
+
+        [Fact]
+        public void ARebuiltElementKeepsItsOffsetAndScaleOneRestoresItsSize()
+        {
+            var s = new Session();
+            s.Set("HudEditor", "HealthBar.OffsetX", 50f);
+            s.Set("HudEditor", "HealthBar.Scale", 1.5f);
+            s.Frame();
+            Transform root = s.World.Hud.m_healthBarRoot.parent;
+            UnityEngine.Object.Destroy(s.World.Hud.m_healthBarRoot.gameObject);
+            s.World.Hud.m_healthBarRoot = Example.World.Element("HealthBar", root, Vector2.zero, new Vector2(160f, 40f), new Vector2(240f, 30f));
+            Example.Host.Frame(2.5f);
+            Assert.Equal(new Vector2(210f, 40f), s.World.Hud.m_healthBarRoot.anchoredPosition);
+
+            s.Set("HudEditor", "HealthBar.OffsetX", 0f);
+            s.Frame();
+            s.Set("HudEditor", "HealthBar.Scale", 1f);
+            s.Frame();
+            Assert.Equal((new Vector2(160f, 40f), 1f), (s.World.Hud.m_healthBarRoot.anchoredPosition, s.World.Hud.m_healthBarRoot.localScale.x));
+        }
     }
 }
