@@ -24,7 +24,8 @@ namespace BetterBetterUI
         // ---------------------------------------------------------------------
         // Configuration
         // ---------------------------------------------------------------------
-        private ConfigEntry<KeyboardShortcut> _addKey;        private ConfigEntry<KeyboardShortcut> _editKey;
+        private ConfigEntry<KeyboardShortcut> _addKey;
+        private ConfigEntry<KeyboardShortcut> _editKey;
         private ConfigEntry<KeyboardShortcut> _togglePanelKey;
         private ConfigEntry<bool> _partyEnabled, _showSelf, _showHp, _showStamina, _showPower, _showOffline, _partyFrameEnabled;
         private bool _panelHidden;
@@ -601,9 +602,10 @@ namespace BetterBetterUI
             _hpStyle.normal.textColor = rim;
             GUI.Label(new Rect(x, y, w, 20f * s), hpText, _hpStyle);
 
-            float barY = y + (22f * s);            if (!_showHp.Value && !_showStamina.Value) return;
+            float barY = y + (22f * s);
+            if (!_showHp.Value && !_showStamina.Value) return;
 
-            // Health: vanilla green (healthy) -> orange (~half) -> dark red (low). 1.3.0
+            // Health: vanilla green (healthy) -> orange (~half) -> dark red (low).
             Color hpFill = frac > 0.5f
                 ? new Color(0.11f, 0.73f, 0.05f)              // healthy - vanilla green
                 : (frac > 0.25f ? new Color(0.73f, 0.35f, 0.05f)   // ~half - orange
@@ -633,7 +635,8 @@ namespace BetterBetterUI
                 {
                     if (f == null) continue;
                     string n = f.name.ToLowerInvariant();
-                    if (n.Contains("norse")) { pick = f; break; }                    if (pick == null && (n.Contains("averia") || n.Contains("valheim"))) pick = f;
+                    if (n.Contains("norse")) { pick = f; break; }
+                    if (pick == null && (n.Contains("averia") || n.Contains("valheim"))) pick = f;
                 }
                 _vanillaFont = pick;
             }
