@@ -869,9 +869,6 @@ namespace BetterBetterUI
                         healthRt = gui.transform.Find("Health") as RectTransform;
                         _enemyHealthRt[guiKey] = healthRt;
                     }
-                    // This unscaled reference is handed to UpdateTameLine as the tame text's
-                    // parent.
-                    Transform anchor = healthRt;
                     float barScale = _enemyBarScale.Value;
                     // The height multiplier includes the width one: the defaults give 1.1 × 1.5 =
                     // 1.65.
@@ -975,7 +972,7 @@ namespace BetterBetterUI
                     }
 
                     // Tame percentage under the bar for animals currently being tamed (state read fresh every frame)
-                    UpdateTameLine(character, gui, anchor, nameText);
+                    UpdateTameLine(character, gui, healthRt, nameText);
 
                     // HP text: cloned from the name label, positioned under the bar
                     int charKey = character.GetInstanceID();

@@ -169,7 +169,6 @@ namespace BetterBetterUI
             Player p = Player.m_localPlayer;
             CultureInfo ci = CultureInfo.InvariantCulture;
             string nameB64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(p.GetPlayerName() ?? ""));
-            const string sep = "|";
             // playerId | nameBase64 | hp | maxHp | stamina | maxStamina | power | dead | x | y | z
             string[] fields = new string[11];
             fields[0] = p.GetPlayerID().ToString(ci);
@@ -183,7 +182,7 @@ namespace BetterBetterUI
             fields[8] = p.transform.position.x.ToString("R", ci);
             fields[9] = p.transform.position.y.ToString("R", ci);
             fields[10] = p.transform.position.z.ToString("R", ci);
-            return string.Join(sep, fields);
+            return string.Join("|", fields);
         }
 
         private void Broadcast()
@@ -475,13 +474,12 @@ namespace BetterBetterUI
                 if (p != null) _playerLookup[p.GetPlayerID()] = p;
 
             // Build render list: self (optional) then members who are online or not stale.
-            List<Member> rows = _rows;
-            rows.Clear();
+            _rows.Clear();
             if (_showSelf.Value)
             {
                 Member self = new Member { PlayerId = local.GetPlayerID(), Name = local.GetPlayerName() };
                 RefreshFromWorld(self, local);
-                rows.Add(self);
+                _rows.Add(self);
             }
             foreach (long id in _order)
             {
@@ -490,12 +488,12 @@ namespace BetterBetterUI
                 RefreshFromWorld(m, local);
                 bool stale = m.HasSync && Time.realtimeSinceStartup - m.LastSync > 30f;
                 if (!_showOffline.Value && stale) continue;
-                rows.Add(m);
+                _rows.Add(m);
             }
 
-            if (rows.Count == 0 && !_editMode) return;
+            if (_rows.Count == 0 && !_editMode) return;
 
-            float height = Mathf.Max(rows.Count, 1) * rowH + (8f * s);
+            float height = Mathf.Max(_rows.Count, 1) * rowH + (8f * s);
             Rect panel = new Rect(_panelX.Value, -_panelY.Value, width, height);
             Features.PartyEditRect = _editMode ? panel : default(Rect);
 
@@ -510,7 +508,7 @@ namespace BetterBetterUI
             }
 
             float y = panel.y + (4f * s);
-            foreach (Member m in rows)
+            foreach (Member m in _rows)
             {
                 DrawRow(m, local, panel.x, y, width, s);
                 y += rowH;
@@ -530,7 +528,7 @@ namespace BetterBetterUI
             else if (e.type == EventType.MouseDrag && _dragging)
             {
                 _panelX.Value = Mathf.Clamp(e.mousePosition.x - _dragOffset.x, 0f, Screen.width - 80f);
-                _panelY.Value = -1f * Mathf.Clamp(e.mousePosition.y - _dragOffset.y, 0f, Screen.height - 40f);
+                _panelY.Value = -Mathf.Clamp(e.mousePosition.y - _dragOffset.y, 0f, Screen.height - 40f);
                 e.Use();
             }
             else if (e.type == EventType.MouseUp && _dragging)
