@@ -1307,9 +1307,9 @@ namespace BetterBetterUI
                     }
             }
             // Move the name label up and place the stats line under it
-            RectTransform backRt = _csStats.GetComponent<RectTransform>();
+            RectTransform statsRt = _csStats.GetComponent<RectTransform>();
             RectTransform nameRt = nameComp.GetComponent<RectTransform>();
-            if (backRt != null && nameRt != null)
+            if (statsRt != null && nameRt != null)
             {
                 // remember the label's vanilla y; re-derive it when the label changed
                 // or was moved by something else
@@ -1336,14 +1336,14 @@ namespace BetterBetterUI
                 // Bottom edge of the name label. With pivot y 0.5 and a height of 40, it is 20
                 // below the label's position, and the stats line hangs 2 units under that.
                 float topY = p.y - nameRt.pivot.y * nameRt.rect.height;
-                backRt.anchorMin = nameRt.anchorMin;
-                backRt.anchorMax = nameRt.anchorMax;
-                backRt.pivot = new Vector2(0.5f, 1f);
+                statsRt.anchorMin = nameRt.anchorMin;
+                statsRt.anchorMax = nameRt.anchorMax;
+                statsRt.pivot = new Vector2(0.5f, 1f);
                 // A fixed 900 by 30 box that shares the name label's anchors and scale, so the two
                 // stay aligned.
-                backRt.sizeDelta = new Vector2(900f, 30f);
-                backRt.anchoredPosition = new Vector2(x, topY - 2f);
-                backRt.localScale = nameRt.localScale;
+                statsRt.sizeDelta = new Vector2(900f, 30f);
+                statsRt.anchoredPosition = new Vector2(x, topY - 2f);
+                statsRt.localScale = nameRt.localScale;
             }
         }
 
@@ -1899,20 +1899,20 @@ namespace BetterBetterUI
             try
             {
                 // Outside edit mode only Repaint draws; in edit mode the mouse events are handled too.
-                EventType layoutEvent = Event.current.type;
+                EventType eventType = Event.current.type;
                 // Layout and key events are dropped. Outside edit mode only Repaint draws; in edit
                 // mode, mouse down, drag, up and scroll also reach HandleEdit.
-                if (!editMode && layoutEvent != EventType.Repaint) return;
-                if (editMode && layoutEvent != EventType.Repaint &&
-                    layoutEvent != EventType.MouseDown && layoutEvent != EventType.MouseDrag &&
-                    layoutEvent != EventType.MouseUp && layoutEvent != EventType.ScrollWheel) return;
+                if (!editMode && eventType != EventType.Repaint) return;
+                if (editMode && eventType != EventType.Repaint &&
+                    eventType != EventType.MouseDown && eventType != EventType.MouseDrag &&
+                    eventType != EventType.MouseUp && eventType != EventType.ScrollWheel) return;
                 EnsureStyles(); // builds _white (+ label styles) before any GUI.DrawTexture below
                 // Runs before the local-player check, so the character select screen, where no
                 // player exists, still gets its stats.
                 DrawCharacterSelectStats();
                 Player local = Player.m_localPlayer;
                 if (local == null) return;
-                bool repaint = layoutEvent == EventType.Repaint;
+                bool repaint = eventType == EventType.Repaint;
                 // The tooltip is only touched on Repaint.
                 if (repaint && _combinedTooltip.Value) ArmorCombinedTooltip(local);
                 Rect xpRect = new Rect();

@@ -549,7 +549,7 @@ namespace BetterBetterUI
             bool stale = Time.realtimeSinceStartup - m.LastSync > 3f;
             float dist = Vector3.Distance(local.transform.position, m.Pos);
             bool extrapolate = m.PlayerId != local.GetPlayerID() && (stale || dist > 80f);
-            Color rim = (extrapolate || m.Dead) ? new Color(0.65f, 0.65f, 0.65f) : Color.white;
+            Color tint = (extrapolate || m.Dead) ? new Color(0.65f, 0.65f, 0.65f) : Color.white;
 
             float iconSz = 16f * s;
             float textX = x;
@@ -565,7 +565,7 @@ namespace BetterBetterUI
                     Rect tc = icon.textureRect;
                     tc.x /= icon.texture.width; tc.width /= icon.texture.width;
                     tc.y /= icon.texture.height; tc.height /= icon.texture.height;
-                    GUI.color = rim;
+                    GUI.color = tint;
                     GUI.DrawTextureWithTexCoords(new Rect(x, y + (2f * s), iconSz, iconSz), icon.texture, tc);
                     GUI.color = Color.white;
                 }
@@ -592,12 +592,12 @@ namespace BetterBetterUI
             // terrain (was white-on-white and invisible over bright ground)
             _nameStyle.normal.textColor = new Color(0f, 0f, 0f, 0.85f);
             GUI.Label(new Rect(textX + 1f, y - (2f * s) + 1f, nameWidth, 24f * s), nameText, _nameStyle);
-            _nameStyle.normal.textColor = rim;
+            _nameStyle.normal.textColor = tint;
             GUI.Label(new Rect(textX, y - (2f * s), nameWidth, 24f * s), nameText, _nameStyle);
 
             _hpStyle.normal.textColor = new Color(0f, 0f, 0f, 0.85f);
             GUI.Label(new Rect(x + 1f, y + 1f, w, 20f * s), hpText, _hpStyle);
-            _hpStyle.normal.textColor = rim;
+            _hpStyle.normal.textColor = tint;
             GUI.Label(new Rect(x, y, w, 20f * s), hpText, _hpStyle);
 
             float barY = y + (22f * s);
@@ -609,13 +609,13 @@ namespace BetterBetterUI
                 : (frac > 0.25f ? new Color(0.73f, 0.35f, 0.05f)   // ~half - orange
                                 : new Color(0.73f, 0.11f, 0.05f)); // low - vanilla dark red
             if (_showHp.Value)
-                DrawBar(new Rect(x, barY, w, 14f * s), frac, hpFill, rim);
+                DrawBar(new Rect(x, barY, w, 14f * s), frac, hpFill, tint);
 
             if (_showStamina.Value)
             {
                 float sMax = Mathf.Max(m.MaxStamina, 1f);
                 float sFrac = m.MaxStamina > 0f ? Mathf.Clamp01(m.Stamina / sMax) : 0f;
-                DrawBar(new Rect(x, barY + ((_showHp.Value ? 16f : 0f) * s), w, 6f * s), sFrac, new Color(0.85f, 0.73f, 0.11f), rim);
+                DrawBar(new Rect(x, barY + ((_showHp.Value ? 16f : 0f) * s), w, 6f * s), sFrac, new Color(0.85f, 0.73f, 0.11f), tint);
             }
         }
 
@@ -655,12 +655,12 @@ namespace BetterBetterUI
             GUI.color = Color.white;
         }
 
-        private void DrawBar(Rect r, float frac, Color fill, Color fade)
+        private void DrawBar(Rect r, float frac, Color fill, Color tint)
         {
 
             GUI.color = new Color(0f, 0f, 0f, 0.65f);
             GUI.DrawTexture(r, _white);
-            GUI.color = fill * fade;
+            GUI.color = fill * tint;
             GUI.DrawTexture(new Rect(r.x, r.y, r.width * frac, r.height), _white);
             GUI.color = Color.white;
         }
